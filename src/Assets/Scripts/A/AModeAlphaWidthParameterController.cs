@@ -1,4 +1,5 @@
 using Live2D.Cubism.Core;
+using Live2D.Cubism.Framework;
 using System.Collections.Generic;
 using UnityEngine;
 
