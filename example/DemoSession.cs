@@ -263,7 +263,7 @@ namespace ZENTAREN.Example
             {
                 _output.WriteLine("slider " + name + " " + Format(slider.value) + " of " + Format(slider.minValue) + ".." + Format(slider.maxValue));
             }
-            else if (text != null && text.enabled)
+            else if (text != null && text.enabled && !string.IsNullOrEmpty(text.text))
             {
                 _output.WriteLine("text " + name + " \"" + text.text.Replace("\n", "\\n") + "\" alpha " + Format(text.color.a * alpha));
             }
