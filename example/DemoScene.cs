@@ -58,7 +58,7 @@ namespace ZENTAREN.Example
             PullExperienceToastDisplay toasts = bModeRoot.AddComponent<PullExperienceToastDisplay>();
             PullSequenceEffectController sequenceEffects = bModeRoot.AddComponent<PullSequenceEffectController>();
             SpriteRenderer pulledImage = MakeSpriteObject("PulledImage", bModeRoot.transform, new Vector3(0f, 0f, 0f), null, 0);
-            SpriteRenderer sequenceRenderer = MakeSpriteObject("PullSequencePlayer", bModeRoot.transform, new Vector3(0f, 1.5f, 0f), null, 5);
+            SpriteRenderer sequenceRenderer = MakeSpriteObject("PullSequencePlayer", null, new Vector3(0f, 1.5f, 0f), null, 5);
             SpriteSequencePlayer sequencePlayer = sequenceRenderer.gameObject.AddComponent<SpriteSequencePlayer>();
 
             SpriteRenderer aSprite = MakeSpriteObject("ASprite", null, new Vector3(0f, -1.5f, 0f),
@@ -271,8 +271,8 @@ namespace ZENTAREN.Example
             Wire(topExpressions, "aModeSpriteController", aMode);
             Wire(topExpressions, "movementGaugeController", aModeGauge);
             Wire(topExpressions, "sequenceEffectController", sequenceEffects);
-            Wire(topExpressions, "topPatterns", Patterns("Top_Push", ("ParamAngleY", 20f)));
-            Wire(topExpressions, "fullGaugePatterns", Patterns("FullGauge_Joy", ("ParamAngleY", 25f), ("ParamBodyAngleY", 10f)));
+            Wire(topExpressions, "topPatterns", Patterns("Top_Push", ("Param", 20f)));
+            Wire(topExpressions, "fullGaugePatterns", Patterns("FullGauge_Joy", ("Param", -20f)));
 
             Wire(gameMode, "bModeRoot", bModeRoot);
             Wire(gameMode, "additionalBModeObjects", new[] { dragArea.gameObject, clickArea.gameObject });
