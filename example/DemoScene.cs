@@ -303,6 +303,8 @@ namespace ZENTAREN.Example
                 Wire(audio, field, new[] { MakeClip(field) });
             }
 
+            Wire(audio, "idleVoices", new[] { MakeClip("idleVoices"), MakeClip("idleVoices2") });
+
             Wire(dragArea, "controller", pull);
             Wire(dragArea, "canvas", canvas);
 
