@@ -381,6 +381,7 @@ namespace ZENTAREN.Example
         {
             TextMeshProUGUI label = MakeUi(name, parent, x, y, width, height).AddComponent<TextMeshProUGUI>();
             label.text = text;
+            label.raycastTarget = false;
             return label;
         }
 

@@ -48,7 +48,7 @@ namespace ZENTAREN.Example
                     Press(null, new Vector2(x, y));
                     break;
                 case "press" when words.Length > 1:
-                    WithObject(argument, target => Press(target, CenterOf(target)));
+                    WithPointerTarget(argument, target => Press(target, CenterOf(target)));
                     break;
                 case "move" when (words.Length == 3 || words.Length == 4)
                     && TryParse(words[1], out float toX) && TryParse(words[2], out float toY):
@@ -58,13 +58,13 @@ namespace ZENTAREN.Example
                     Release();
                     break;
                 case "click" when words.Length > 1:
-                    WithObject(argument, Click);
+                    WithPointerTarget(argument, Click);
                     break;
                 case "enter" when words.Length > 1:
-                    WithObject(argument, target => PlayerHost.SendPointer(target, PointerEventKind.Enter, CenterOf(target)));
+                    WithPointerTarget(argument, target => PlayerHost.SendPointer(target, PointerEventKind.Enter, CenterOf(target)));
                     break;
                 case "exit" when words.Length > 1:
-                    WithObject(argument, target => PlayerHost.SendPointer(target, PointerEventKind.Exit, CenterOf(target)));
+                    WithPointerTarget(argument, target => PlayerHost.SendPointer(target, PointerEventKind.Exit, CenterOf(target)));
                     break;
                 case "key" when words.Length == 2:
                     if (PlayerHost.PressKey(words[1]))
@@ -166,6 +166,16 @@ namespace ZENTAREN.Example
 
         private void WithObject(string name, System.Action<GameObject> action)
         {
+            WithObject(name, action, false);
+        }
+
+        private void WithPointerTarget(string name, System.Action<GameObject> action)
+        {
+            WithObject(name, action, true);
+        }
+
+        private void WithObject(string name, System.Action<GameObject> action, bool raycast)
+        {
             GameObject target = FindActive(name);
 
             if (target == null)
@@ -175,7 +185,51 @@ namespace ZENTAREN.Example
                 return;
             }
 
-            action(target);
+            GameObject top = raycast ? TopRaycastTarget(CenterOf(target)) : null;
+            action(top != null && !top.transform.IsChildOf(target.transform) ? top : target);
+        }
+
+        // As the event system's raycaster: the last drawn active graphic that takes rays at the point.
+        private static GameObject TopRaycastTarget(Vector2 point)
+        {
+            GameObject top = null;
+
+            foreach (Graphic graphic in Object.FindObjectsByType<Graphic>(FindObjectsInactive.Exclude))
+            {
+                if (graphic.enabled && graphic.raycastTarget && Contains(graphic.gameObject, point)
+                    && (top == null || IsDrawnAfter(graphic.transform, top.transform)))
+                {
+                    top = graphic.gameObject;
+                }
+            }
+
+            return top;
+        }
+
+        private static bool IsDrawnAfter(Transform candidate, Transform other)
+        {
+            string candidatePath = DrawPath(candidate);
+            string otherPath = DrawPath(other);
+
+            return string.CompareOrdinal(candidatePath, otherPath) > 0;
+        }
+
+        private static string DrawPath(Transform transform)
+        {
+            if (transform.parent == null)
+            {
+                return System.Array.IndexOf(SceneManager.GetActiveScene().GetRootGameObjects(), transform.gameObject).ToString("D4");
+            }
+
+            for (int i = 0; i < transform.parent.childCount; i++)
+            {
+                if (transform.parent.GetChild(i) == transform)
+                {
+                    return DrawPath(transform.parent) + "/" + i.ToString("D4");
+                }
+            }
+
+            return DrawPath(transform.parent);
         }
 
         private static GameObject FindActive(string name)
