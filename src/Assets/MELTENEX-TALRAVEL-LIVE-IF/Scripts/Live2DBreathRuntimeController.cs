@@ -19,7 +19,7 @@ namespace ZENTAREN
         private float _returnStartSpeedMultiplier;
         private float _returnTimer;
         private float _returnSeconds;
-        private float _currentSpeedMultiplier = 1f;
+        private float _currentSpeedMultiplier;
         private bool _returningToDefault;
 
         public int ExecutionOrder
