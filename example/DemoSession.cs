@@ -257,8 +257,23 @@ namespace ZENTAREN.Example
             Vector3 scale = rectTransform.lossyScale;
 
             return new Vector2(
-                position.x + (0.5f - rectTransform.pivot.x) * rectTransform.sizeDelta.x * scale.x,
-                position.y + (0.5f - rectTransform.pivot.y) * rectTransform.sizeDelta.y * scale.y);
+                position.x + (0.5f - rectTransform.pivot.x) * SizeOf(rectTransform).x * scale.x,
+                position.y + (0.5f - rectTransform.pivot.y) * SizeOf(rectTransform).y * scale.y);
+        }
+
+        // A rect stretched between its anchors takes that part of its parent's size, plus sizeDelta.
+        private static Vector2 SizeOf(RectTransform rectTransform)
+        {
+            Vector2 size = rectTransform.sizeDelta;
+
+            if (rectTransform.parent is RectTransform parentRect)
+            {
+                Vector2 parentSize = SizeOf(parentRect);
+                size.x += parentSize.x * (rectTransform.anchorMax.x - rectTransform.anchorMin.x);
+                size.y += parentSize.y * (rectTransform.anchorMax.y - rectTransform.anchorMin.y);
+            }
+
+            return size;
         }
 
         private static bool Contains(GameObject target, Vector2 point)
@@ -271,8 +286,10 @@ namespace ZENTAREN.Example
             Vector2 center = CenterOf(target);
             Vector3 scale = rectTransform.lossyScale;
 
-            return Mathf.Abs(point.x - center.x) <= rectTransform.sizeDelta.x * Mathf.Abs(scale.x) * 0.5f
-                && Mathf.Abs(point.y - center.y) <= rectTransform.sizeDelta.y * Mathf.Abs(scale.y) * 0.5f;
+            Vector2 size = SizeOf(rectTransform);
+
+            return Mathf.Abs(point.x - center.x) <= size.x * Mathf.Abs(scale.x) * 0.5f
+                && Mathf.Abs(point.y - center.y) <= size.y * Mathf.Abs(scale.y) * 0.5f;
         }
 
         private void Show()

@@ -166,7 +166,8 @@ namespace ZENTAREN.Tests
             Assert.Contains("text Text \"QUIT GAME\" alpha 1.00", ending);
             Assert.True(ending.IndexOf("button QUITGAME interactable", StringComparison.Ordinal) > ending.IndexOf("image Fade", StringComparison.Ordinal));
 
-            // Stock is left, but new pulls stay locked.
+            // Stock is left, but new pulls stay locked; the ending's fade panel takes the mode button's click.
+            Run("click ModeButton", "wait 2");
             string locked = PullOnce("wait 2", "show");
             Assert.Contains("text StockText \"ストック:<size=160%>1</size>\"", locked);
             Assert.Contains("合計:2匹", locked);
