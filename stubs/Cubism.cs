@@ -19,15 +19,13 @@ namespace Live2D.Cubism.Core
         public float MinimumValue { get; set; }
 
         public float MaximumValue { get; set; }
-
-        public float DefaultValue { get; set; }
     }
 
     public sealed class CubismModel : MonoBehaviour
     {
         public CubismParameter[] Parameters
         {
-            get { return GetComponentsInChildren<CubismParameter>(true); }
+            get { return gameObject.GetComponentsInChildren<CubismParameter>(true); }
         }
     }
 

@@ -114,7 +114,7 @@ namespace ZENTAREN.Tests
             Assert.Contains("text StockText \"ストック:<size=160%>0</size>\"", deleted);
             Assert.Contains("text PullCountText \"<size=140%>合計:0匹</size>\"", deleted);
             Assert.Equal(0f, UnityEngine.Object.FindAnyObjectByType<PullAutoProgressController>().LongRestResumeRate);
-            Assert.False(PlayerPrefs.HasKey("ZENTAREN.Save.Level"));
+            Assert.DoesNotContain("ZENTAREN.Save.Level", System.IO.File.ReadAllText(PrefsPath));
         }
 
         [Fact]

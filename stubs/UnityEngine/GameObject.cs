@@ -11,10 +11,6 @@ namespace UnityEngine
 
         internal readonly List<Component> Components = new List<Component>();
 
-        public GameObject() : this("New Game Object")
-        {
-        }
-
         public GameObject(string name) : this(name, Type.EmptyTypes)
         {
         }

@@ -37,11 +37,6 @@ namespace UnityEngine
             return new Vector2(a.x + b.x, a.y + b.y);
         }
 
-        public static Vector2 operator -(Vector2 a, Vector2 b)
-        {
-            return new Vector2(a.x - b.x, a.y - b.y);
-        }
-
         public static Vector2 operator *(Vector2 a, float d)
         {
             return new Vector2(a.x * d, a.y * d);
@@ -82,7 +77,7 @@ namespace UnityEngine
 
         public static Vector3 down { get { return new Vector3(0f, -1f, 0f); } }
 
-        public static Vector3 Scale(Vector3 a, Vector3 b)
+        internal static Vector3 Scale(Vector3 a, Vector3 b)
         {
             return new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
         }
@@ -131,10 +126,6 @@ namespace UnityEngine
             this.g = g;
             this.b = b;
             this.a = a;
-        }
-
-        public Color(float r, float g, float b) : this(r, g, b, 1f)
-        {
         }
 
         public static Color white { get { return new Color(1f, 1f, 1f, 1f); } }

@@ -108,11 +108,6 @@ namespace UnityEngine
             return FindAnyObjectByType<T>(findObjectsInactive);
         }
 
-        public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object
-        {
-            return FindObjectsByType<T>(FindObjectsInactive.Exclude);
-        }
-
         public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object
         {
             return FindObjectsByType<T>(findObjectsInactive);
@@ -195,19 +190,9 @@ namespace UnityEngine
             return _gameObject.GetComponents<T>();
         }
 
-        public T GetComponentInChildren<T>()
-        {
-            return _gameObject.GetComponentInChildren<T>(false);
-        }
-
         public T GetComponentInChildren<T>(bool includeInactive)
         {
             return _gameObject.GetComponentInChildren<T>(includeInactive);
-        }
-
-        public T[] GetComponentsInChildren<T>(bool includeInactive)
-        {
-            return _gameObject.GetComponentsInChildren<T>(includeInactive);
         }
 
         public T GetComponentInParent<T>()
@@ -274,7 +259,7 @@ namespace UnityEngine
             }
         }
 
-        public void StopAllCoroutines()
+        internal void StopAllCoroutines()
         {
             foreach (Coroutine coroutine in Coroutines)
             {

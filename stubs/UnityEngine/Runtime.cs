@@ -47,8 +47,6 @@ namespace UnityEngine
 
     public struct Resolution
     {
-        public int width { get; set; }
-
         public int height { get; set; }
     }
 
@@ -60,7 +58,7 @@ namespace UnityEngine
 
         public static Resolution currentResolution
         {
-            get { return new Resolution { width = 1920, height = 1080 }; }
+            get { return new Resolution { height = 1080 }; }
         }
 
         public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.Windowed;
@@ -141,11 +139,6 @@ namespace UnityEngine
         public static void SetString(string key, string value)
         {
             s_values[key] = value ?? string.Empty;
-        }
-
-        public static bool HasKey(string key)
-        {
-            return s_values.ContainsKey(key);
         }
 
         public static void DeleteKey(string key)

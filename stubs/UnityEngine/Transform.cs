@@ -24,7 +24,6 @@ namespace UnityEngine
         public Transform parent
         {
             get { return _parent; }
-            set { SetParent(value, true); }
         }
 
         public int childCount
@@ -48,7 +47,7 @@ namespace UnityEngine
             get { return _parent != null ? Vector3.Scale(_parent.lossyScale, localScale) : localScale; }
         }
 
-        public Vector3 TransformPoint(Vector3 point)
+        private Vector3 TransformPoint(Vector3 point)
         {
             Vector3 local = Vector3.Scale(localScale, point) + localPosition;
 
@@ -72,11 +71,6 @@ namespace UnityEngine
         {
             this.position = position;
             this.rotation = rotation;
-        }
-
-        public void SetParent(Transform parent)
-        {
-            SetParent(parent, true);
         }
 
         public void SetParent(Transform parent, bool worldPositionStays)
