@@ -106,6 +106,8 @@ namespace Live2D.Cubism.Framework
     {
     }
 
+    // The model updates after the game's scripts, just before it is drawn.
+    [DefaultExecutionOrder(int.MaxValue)]
     public sealed class CubismUpdateController : MonoBehaviour
     {
         private readonly List<ICubismUpdatable> _updatables = new List<ICubismUpdatable>();

@@ -150,8 +150,8 @@ namespace ZENTAREN.Tests
             string resting = Run("wait 0.3", "show");
             Assert.False(_auto.IsProgressing);
             Assert.Equal(y, ImageY());
-            Assert.Equal(0f, Value(resting, "param ParamAngleY"));
-            Assert.Equal(0f, Value(resting, "param ParamBodyAngleY"));
+            Assert.Equal(-5f, Value(resting, "param ParamAngleY"));
+            Assert.Equal(-5f, Value(resting, "param ParamBodyAngleY"));
         }
 
         [Fact]
