@@ -18,7 +18,7 @@ namespace UnityEngine.InputSystem
         public Vector2Control position { get; protected set; } = new Vector2Control();
     }
 
-    public sealed class Mouse : Pointer
+    public class Mouse : Pointer
     {
         public static Mouse current { get; } = new Mouse();
 
@@ -32,7 +32,7 @@ namespace UnityEngine.InputSystem
         public KeyControl f5Key { get; } = new KeyControl();
     }
 
-    public sealed class Touchscreen : Pointer
+    public class Touchscreen : Pointer
     {
         public static Touchscreen current
         {

@@ -148,12 +148,5 @@ namespace ZENTAREN.Tests
             Assert.Contains("int\t" + StockKey + "\t10", File.ReadAllText(PrefsPath));
         }
 
-        // The number printed right after the given start of a shown line.
-        private static float Value(string shown, string lineStart)
-        {
-            Match match = Regex.Match(shown, "(?m)^" + Regex.Escape(lineStart) + "(-?[0-9.]+)");
-            Assert.True(match.Success, "no line starting with " + lineStart);
-            return float.Parse(match.Groups[1].Value, CultureInfo.InvariantCulture);
-        }
     }
 }

@@ -27,9 +27,9 @@ namespace ZENTAREN.Tests
             Assert.InRange(startY - ImageY(), 0.02f, 0.25f);
             Assert.Contains("text Text (TMP) \"SLOW\"", slow);
             float width = 30f * _pull.GetCurrentPullWidthRatio();
-            Assert.InRange(Value(slow, "param Param7"), width - 0.01f, Mathf.Min(width + 0.01f, 29f));
-            Assert.Equal(30f, Value(slow, "param Param8"));
-            Assert.Equal(-15f, Value(slow, "param Param4"));
+            Assert.InRange(Value(slow, "param Param7 "), width - 0.01f, Mathf.Min(width + 0.01f, 29f));
+            Assert.Equal(30f, Value(slow, "param Param8 "));
+            Assert.Equal(-15f, Value(slow, "param Param4 "));
             Assert.Equal(new Vector2(120f, 70f), Find<RectTransform>("DragSpeedSlider").anchoredPosition);
 
             string pulledOut = Run("move 234 -150 0.6", "show");
@@ -121,8 +121,8 @@ namespace ZENTAREN.Tests
             Assert.Contains("sound clickVoices", step);
             Assert.Contains("text ClickGaugeText \"OK\"", step);
             Assert.NotEqual(camera, Camera.main.transform.position);
-            Assert.NotEqual(0f, Value(step, "param Param"));
-            Assert.NotEqual(0f, Value(step, "param Param4"));
+            Assert.NotEqual(0f, Value(step, "param Param "));
+            Assert.NotEqual(0f, Value(step, "param Param4 "));
 
             Run("wait 0.5");
             Assert.InRange(y - ImageY(), 1.5f, 2f);
@@ -141,17 +141,17 @@ namespace ZENTAREN.Tests
             string progressing = Run("wait 0.3", "show");
             Assert.True(_auto.IsProgressing);
             Assert.True(ImageY() < y);
-            Assert.InRange(Value(progressing, "param ParamAngleY"), -16.5f, -13.5f);
-            Assert.InRange(Value(progressing, "param ParamBodyAngleY"), 13.5f, 16.5f);
-            Assert.InRange(Value(progressing, "slider AutoProgressPowerSlider"), 0.1f, 1f);
+            Assert.InRange(Value(progressing, "param ParamAngleY "), -16.5f, -13.5f);
+            Assert.InRange(Value(progressing, "param ParamBodyAngleY "), 13.5f, 16.5f);
+            Assert.InRange(Value(progressing, "slider AutoProgressPowerSlider "), 0.1f, 1f);
 
             WaitUntil(() => !_auto.IsProgressing);
             y = ImageY();
             string resting = Run("wait 0.3", "show");
             Assert.False(_auto.IsProgressing);
             Assert.Equal(y, ImageY());
-            Assert.Equal(-5f, Value(resting, "param ParamAngleY"));
-            Assert.Equal(-5f, Value(resting, "param ParamBodyAngleY"));
+            Assert.Equal(-5f, Value(resting, "param ParamAngleY "));
+            Assert.Equal(-5f, Value(resting, "param ParamBodyAngleY "));
         }
 
         [Fact]
@@ -181,12 +181,12 @@ namespace ZENTAREN.Tests
 
             string dragging = Run("press PullDragArea", "move 234 436 0.5", "show");
             Assert.Equal("Drag", _expressions.CurrentExpressionStateName);
-            Assert.Equal(10f, Value(dragging, "param Param"));
-            Assert.Equal(-20f, Value(dragging, "param ParamAngleX"));
+            Assert.Equal(10f, Value(dragging, "param Param "));
+            Assert.Equal(-20f, Value(dragging, "param ParamAngleX "));
 
             string fast = Run("release", "press PullDragArea", "move 234 426 0.016", "wait 0.2", "show");
             Assert.Equal("Fast Drag", _expressions.CurrentExpressionStateName);
-            Assert.Equal(20f, Value(fast, "param Param"));
+            Assert.Equal(20f, Value(fast, "param Param "));
 
             Run("release", "click ClickBoostArea");
             WaitUntil(() => _expressions.CurrentExpressionStateName == "Click Instant");
@@ -248,7 +248,7 @@ namespace ZENTAREN.Tests
             float max = 0f;
             for (int i = 0; i < samples; i++)
             {
-                float breath = Value(Run(wait, "show"), "param ParamBreath");
+                float breath = Value(Run(wait, "show"), "param ParamBreath ");
                 min = Mathf.Min(min, breath);
                 max = Mathf.Max(max, breath);
             }
@@ -273,12 +273,5 @@ namespace ZENTAREN.Tests
             return Find<SpriteRenderer>("PulledImage").transform.position.y;
         }
 
-        // The number shown after "param ID" or "slider NAME".
-        private static float Value(string shown, string thing)
-        {
-            Match match = Regex.Match(shown, thing + " (-?[0-9.]+)");
-            Assert.True(match.Success, "not shown: " + thing);
-            return float.Parse(match.Groups[1].Value, CultureInfo.InvariantCulture);
-        }
     }
 }

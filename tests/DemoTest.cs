@@ -1,5 +1,7 @@
 using System;
+using System.Globalization;
 using System.IO;
+using System.Text.RegularExpressions;
 using UnityEngine;
 using Xunit;
 using ZENTAREN.Example;
@@ -52,6 +54,15 @@ namespace ZENTAREN.Tests
             }
 
             return null;
+        }
+
+        // The number printed right after the given start of a shown line.
+        protected static float Value(string shown, string lineStart)
+        {
+            Match match = Regex.Match(shown, "(?m)^" + Regex.Escape(lineStart) + "(-?[0-9.]+)");
+            Assert.True(match.Success, "no line starting with " + lineStart);
+
+            return float.Parse(match.Groups[1].Value, CultureInfo.InvariantCulture);
         }
 
         public void Dispose()
