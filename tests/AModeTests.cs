@@ -13,10 +13,11 @@ namespace ZENTAREN.Tests
         private const float PixelsPerUnit = 83.2f;
 
         [Fact]
-        public void DragMovesTheASpriteVerticallyWithinItsLimitsAndTheLineSetsParam7()
+        public void DragMovesTheASpriteVerticallyWithinItsLimitsAndTheLineSetsParam7OnlyWhereItCrossesTheSprite()
         {
             Start();
-            Run("wait 1.5", "press 234 416", "wait 0.02");
+            Assert.Equal(0f, Value(Run("wait 1.2", "show"), "param Param7 "));
+            Run("wait 0.3", "press 234 416", "wait 0.02");
             float startY = Find<Transform>("ASprite").position.y;
             Assert.True(startY > -1.5f);
 

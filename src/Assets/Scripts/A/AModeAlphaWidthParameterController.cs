@@ -165,7 +165,7 @@ namespace ZENTAREN
 
             Vector3 localPoint = targetTransform.InverseTransformPoint(
                 new Vector3(0f, alphaWidthWorldLineY, targetTransform.position.z));
-            float normalizedY = Mathf.InverseLerp(sprite.bounds.min.y, sprite.bounds.max.y, localPoint.y);
+            float normalizedY = (localPoint.y - sprite.bounds.min.y) / (sprite.bounds.max.y - sprite.bounds.min.y);
             if (normalizedY < 0f || normalizedY > 1f)
             {
                 return 0f;
