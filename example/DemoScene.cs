@@ -211,6 +211,7 @@ namespace ZENTAREN.Example
             });
 
             Wire(pull, "pullSprites", pullSprites);
+            WireSizeSettings(pull, pullSprites);
             Wire(pull, "pulledSpriteRenderer", pulledImage);
             Wire(pull, "pulledSpriteTransform", pulledImage.transform);
             Wire(pull, "expressionController", expressions);
@@ -338,6 +339,21 @@ namespace ZENTAREN.Example
             }
 
             field.SetValue(target, value);
+        }
+
+        // The inspector's size settings: one per pull sprite, with the setting class's own default range.
+        private static void WireSizeSettings(DragPullGameController pull, Sprite[] sprites)
+        {
+            System.Type settingType = pull.GetType().GetField("pullSpriteSizeSettings", BindingFlags.Instance | BindingFlags.NonPublic).FieldType.GetElementType();
+            System.Array settings = System.Array.CreateInstance(settingType, sprites.Length);
+            for (int i = 0; i < sprites.Length; i++)
+            {
+                object setting = System.Activator.CreateInstance(settingType, true);
+                Wire(setting, "sprite", sprites[i]);
+                settings.SetValue(setting, i);
+            }
+
+            Wire(pull, "pullSpriteSizeSettings", settings);
         }
 
         private static void AddParameter(CubismModel model, string id, float minimum, float maximum)

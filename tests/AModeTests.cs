@@ -132,7 +132,7 @@ namespace ZENTAREN.Tests
             Assert.Contains("sprite PulledImage", pending);
             Assert.DoesNotContain("ASprite", pending);
 
-            string finished = Run("press PullDragArea", "move 234 50 1.5", "release", "wait 0.5", "show");
+            string finished = Run("press PullDragArea", "move 234 50 1", "release", "wait 0.3", "show");
             Assert.Contains("sound pullFinishSe", finished);
             Assert.Contains("text StockText \"ストック:<size=160%>9</size>\"", finished);
             Assert.Contains("int\t" + StockKey + "\t9", File.ReadAllText(PrefsPath));

@@ -108,6 +108,7 @@ namespace ZENTAREN.Tests
             Assert.Contains("image ClickEffect alpha 1.00", clicked);
             Assert.Contains("image ClickGauge fill 1.00", clicked);
             Assert.Contains("text ClickGaugeText \"0.6\"", clicked);
+            Assert.Equal(100f, PlayerPrefs.GetFloat("ZENTAREN.Save.LongRestResumeRate", 0f));
 
             string cooling = Run("wait 0.3", "click ClickBoostArea", "show");
             Assert.Contains("image ClickGauge fill 0.50", cooling);
@@ -124,10 +125,10 @@ namespace ZENTAREN.Tests
             Assert.NotEqual(0f, Value(step, "param Param "));
             Assert.NotEqual(0f, Value(step, "param Param4 "));
 
-            Run("wait 0.5");
+            Run("wait 0.3");
             Assert.InRange(y - ImageY(), 1.5f, 2f);
+            Run("wait 0.2");
             Assert.Equal(camera, Camera.main.transform.position);
-            Assert.Equal(100f, PlayerPrefs.GetFloat("ZENTAREN.Save.LongRestResumeRate", 0f));
         }
 
         [Fact]
@@ -215,7 +216,8 @@ namespace ZENTAREN.Tests
             Assert.Equal("Pull_Triangle", _pull.CurrentPullSprite.name);
             float smallest = _pull.GetMinRandomImageWorldWidthForDebug(1);
             float largest = _pull.GetMaxRandomImageWorldWidthForDebug(1);
-            Assert.True(smallest < largest);
+            Assert.Equal(1.8f + 0.02f * 29, smallest, 0.001f);
+            Assert.Equal(2.6f + 0.05f * 29, largest, 0.001f);
             Assert.InRange(_pull.CurrentImageWorldWidth, smallest, largest);
         }
 

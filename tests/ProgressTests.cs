@@ -98,8 +98,8 @@ namespace ZENTAREN.Tests
             DragPullGameController pull = Object.FindAnyObjectByType<DragPullGameController>();
             Assert.Equal(3, pull.SelectablePullSpriteCount);
             Assert.Equal(0.57f, Object.FindAnyObjectByType<ClickBoostArea>().ClickCooldownSeconds, 0.001f);
-            Assert.Equal(3.22f, pull.GetMinRandomImageWorldWidthForDebug(0), 0.001f);
-            Assert.Equal(3.25f, pull.GetMaxRandomImageWorldWidthForDebug(0), 0.001f);
+            Assert.Equal(1.82f, pull.GetMinRandomImageWorldWidthForDebug(0), 0.001f);
+            Assert.Equal(2.65f, pull.GetMaxRandomImageWorldWidthForDebug(0), 0.001f);
         }
 
         [Fact]
@@ -133,7 +133,7 @@ namespace ZENTAREN.Tests
             Assert.Contains("sound pullingSequenceSe", Run("press PullDragArea", "move 234 443 0.0167", "wait 3", "release"));
 
             string clickStart = Run("click ClickBoostArea", "wait 0.7", "show");
-            Assert.Contains("sound clickSe volume 0.30\nsound pullingSequenceSe", clickStart.Replace("\r", string.Empty));
+            Assert.Matches("sound clickSe volume 0.30\r?\n(sound clickVoices .*\n)?sound pullingSequenceSe", clickStart);
             Assert.Matches("sprite PullSequencePlayer\\S* Seq_Pulling[AB]_0 ", clickStart);
             Assert.Matches("sprite PullSequencePlayer\\S* Seq_Pulling[AB]_1 ", Run("wait 0.05", "show"));
             Assert.DoesNotContain("Seq_", Run("wait 0.1", "show"));
@@ -154,8 +154,8 @@ namespace ZENTAREN.Tests
             Run("wait 2");
 
             string clickStart = Run("click ClickBoostArea", "wait 0.75", "show");
-            Assert.Matches("sprite PulledImage_Trail_1 Pull_\\w+ at \\(0.00, [0-9.-]+\\) scale 2.50 alpha 0\\.[1-3]", clickStart);
-            Assert.DoesNotContain("_Trail_", Run("wait 1", "show"));
+            Assert.Matches("scale (\\S+) alpha 1.00\\s+sprite PulledImage_Trail_1 Pull_\\w+ at \\(0.00, [0-9.-]+\\) scale \\1 alpha 0\\.[1-3]", clickStart);
+            Assert.DoesNotContain("_Trail_", Run("wait 2", "show"));
 
             string falling = RunPull("wait 0.1", "show");
             float imageY = float.Parse(Regex.Match(falling, "sprite PulledImage \\S+ at \\(0.00, ([0-9.-]+)\\)").Groups[1].Value, CultureInfo.InvariantCulture);

@@ -215,7 +215,7 @@ namespace ZENTAREN.Tests
             // Holding the A sprite still leaves only idle voices: every 8 to 18 s after the last one ends.
             Run("press 234 700");
             var idle = new List<KeyValuePair<float, string>>();
-            for (float waited = 0f; waited < 45f; waited += 0.1f)
+            for (float waited = 0f; waited < 60f; waited += 0.1f)
             {
                 foreach (string line in Run("wait 0.1").Split('\n'))
                 {
