@@ -45,7 +45,7 @@ namespace ZENTAREN.Example
                     PlayerHost.Run(seconds);
                     break;
                 case "press" when words.Length == 3 && TryParse(words[1], out float x) && TryParse(words[2], out float y):
-                    Press(null, new Vector2(x, y));
+                    Press(TopRaycastTarget(new Vector2(x, y)), new Vector2(x, y));
                     break;
                 case "press" when words.Length > 1:
                     WithPointerTarget(argument, target => Press(target, CenterOf(target)));
@@ -307,6 +307,19 @@ namespace ZENTAREN.Example
                 }
             }
 
+            foreach (Camera camera in Object.FindObjectsByType<Camera>(FindObjectsInactive.Exclude))
+            {
+                _output.WriteLine("camera " + camera.name + At(camera.transform.position));
+            }
+
+            foreach (AudioSource source in Object.FindObjectsByType<AudioSource>(FindObjectsInactive.Exclude))
+            {
+                if (source.isPlaying && source.clip != null)
+                {
+                    _output.WriteLine("playing " + source.name + " " + source.clip.name + " volume " + Format(source.volume));
+                }
+            }
+
             _output.WriteLine("window " + Screen.width + "x" + Screen.height);
         }
 
@@ -341,15 +354,15 @@ namespace ZENTAREN.Example
             else if (image != null && image.enabled)
             {
                 string kind = shown.transform.childCount > 0 ? "panel " : "image ";
+                string spriteName = image.sprite != null ? " " + image.sprite.name : string.Empty;
                 string fill = image.type == Image.Type.Filled ? " fill " + Format(image.fillAmount) : string.Empty;
-                _output.WriteLine(kind + name + fill + " alpha " + Format(image.color.a * alpha));
+                _output.WriteLine(kind + name + spriteName + fill + " alpha " + Format(image.color.a * alpha));
             }
 
             if (spriteRenderer != null && spriteRenderer.enabled && spriteRenderer.sprite != null)
             {
-                Vector3 position = shown.transform.position;
                 _output.WriteLine("sprite " + name + " " + spriteRenderer.sprite.name
-                    + " at (" + Format(position.x) + ", " + Format(position.y) + ") scale " + Format(shown.transform.lossyScale.x)
+                    + At(shown.transform.position) + " scale " + Format(shown.transform.lossyScale.x)
                     + " alpha " + Format(spriteRenderer.color.a));
             }
 
@@ -362,6 +375,11 @@ namespace ZENTAREN.Example
         private static bool TryParse(string text, out float value)
         {
             return float.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out value);
+        }
+
+        private static string At(Vector3 position)
+        {
+            return " at (" + Format(position.x) + ", " + Format(position.y) + ")";
         }
 
         private static string Format(float value)

@@ -105,7 +105,7 @@ namespace ZENTAREN.Tests
             float y = ImageY();
 
             string clicked = Run("click ClickBoostArea", "show");
-            Assert.Contains("image ClickEffect alpha 1.00", clicked);
+            Assert.Contains("image ClickEffect ClickEffect_0 alpha 1.00", clicked);
             Assert.Contains("image ClickGauge fill 1.00", clicked);
             Assert.Contains("text ClickGaugeText \"0.6\"", clicked);
             Assert.Equal(100f, PlayerPrefs.GetFloat("ZENTAREN.Save.LongRestResumeRate", 0f));

@@ -161,7 +161,7 @@ namespace ZENTAREN.Tests
 
             string ending = Run("wait 1", "show");
             Assert.Contains("image Fade alpha 1.00", ending);
-            Assert.Contains("image Logo alpha 1.00", ending);
+            Assert.Contains("image Logo Logo_Rect alpha 1.00", ending);
             Assert.Contains("text Loading \"体験版はここまで\" alpha 1.00", ending);
             Assert.Contains("text Text \"QUIT GAME\" alpha 1.00", ending);
             Assert.True(ending.IndexOf("button QUITGAME interactable", StringComparison.Ordinal) > ending.IndexOf("image Fade", StringComparison.Ordinal));
