@@ -48,6 +48,32 @@ namespace ZENTAREN.Tests
         }
 
         [Fact]
+        public void AReleaseAfterTheLastImageHasFallenCountsNoSecondPull()
+        {
+            StartInB("int\tZENTAREN.Save.BModeStock\t1");
+            string held = Run("press PullDragArea", "move 234 50 1.5", "wait 0.5");
+            string released = Run("release", "wait 0.5", "show");
+
+            Assert.Single(Regex.Matches(held + released, "sound pullFinishSe"));
+            Assert.Contains("合計:1匹", released);
+            Assert.Equal(0, PlayerPrefs.GetInt("ZENTAREN.Save.BModeStock", -1));
+            Assert.Equal(1, PlayerPrefs.GetInt("ZENTAREN.Demo.CompletedPullCount", 0));
+        }
+
+        [Fact]
+        public void ANewImageReadsItsBottomRowWidthAtItsStart()
+        {
+            StartInB();
+            // At 1.88 wide the line falls just under the bottom by float rounding when the image starts.
+            _pull.SetNextPullForDebug(1, 1.88f);
+            Run("click ClickBoostArea", "wait 0.2", "click ClickBoostArea");
+            WaitUntil(() => _pull.IsFalling);
+            WaitUntil(() => !_pull.IsFalling);
+
+            Assert.Equal(30f * 1.88f / 2.6f, Value(Run("show"), "param Param7 "), 0.3f);
+        }
+
+        [Fact]
         public void ResistanceComesFromTheWidthAtTheLineAndEasesAfterASustainedHardDrag()
         {
             StartInB();

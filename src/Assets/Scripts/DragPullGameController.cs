@@ -500,7 +500,7 @@ namespace ZENTAREN
                 return;
             }
 
-            if (!IsPulledOut(pulledSpriteRenderer.sprite))
+            if (_pullCompleted || !IsPulledOut(pulledSpriteRenderer.sprite))
             {
                 return;
             }
@@ -1374,7 +1374,10 @@ namespace ZENTAREN
                     0f,
                     alphaWidthWorldLineY,
                     pulledSpriteTransform.position.z));
-            float y01 = (lineInSpriteLocalSpace.y - sprite.bounds.min.y) / (sprite.bounds.max.y - sprite.bounds.min.y);
+            float y01 = Mathf.InverseLerp(
+                sprite.bounds.min.y,
+                sprite.bounds.max.y,
+                lineInSpriteLocalSpace.y);
             if (y01 < 0f || y01 > 1f)
             {
                 return 0f;
