@@ -55,6 +55,14 @@ namespace ZENTAREN.Tests
         }
 
         [Fact]
+        public void ADisabledTopExpressionControllerPlaysNoTopPattern()
+        {
+            Start();
+            Find<AModeLive2DTopExpressionController>("AModeTopExpression").enabled = false;
+            Assert.Equal(0f, Value(Run("wait 2.3", "show"), "param Param "));
+        }
+
+        [Fact]
         public void FullGaugeFlashesTrailsMovesToTheTopPlaysTheTopSequenceAndDrainsOverTwoSeconds()
         {
             Start();
@@ -81,6 +89,10 @@ namespace ZENTAREN.Tests
             Assert.Equal(0f, Value(drained, "slider A_Slider "));
             Assert.Contains("sprite ASprite ASprite_Triangle at (0.00, -1.50)", drained);
             Assert.Equal(1, filled);
+
+            Object.Destroy(Find<SpriteMotionTrailEmitter>("ASprite"));
+            Run("wait 0.1");
+            Assert.Null(Find<SpriteRenderer>("ASprite_Trail_1"));
         }
 
         [Fact]

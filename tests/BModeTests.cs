@@ -65,10 +65,7 @@ namespace ZENTAREN.Tests
         {
             StartInB();
             // At 1.88 wide the line falls just under the bottom by float rounding when the image starts.
-            _pull.SetNextPullForDebug(1, 1.88f);
-            Run("click ClickBoostArea", "wait 0.2", "click ClickBoostArea");
-            WaitUntil(() => _pull.IsFalling);
-            WaitUntil(() => !_pull.IsFalling);
+            PullOutToAReservedWidth(1.88f);
 
             Assert.Equal(30f * 1.88f / 2.6f, Value(Run("show"), "param Param7 "), 0.3f);
         }
@@ -77,6 +74,7 @@ namespace ZENTAREN.Tests
         public void ResistanceComesFromTheWidthAtTheLineAndEasesAfterASustainedHardDrag()
         {
             StartInB();
+            PullOutToAReservedWidth(2.6f);
 
             Assert.InRange(Probe(), -0.05f, 0.05f);
 
@@ -161,7 +159,7 @@ namespace ZENTAREN.Tests
         public void WithNoInputRestAndProgressPhasesPullTheImageAndPoseTheCharacter()
         {
             StartInB();
-            Run("press PullDragArea", "move 234 306 0.25", "release");
+            Run("press PullDragArea", "move 234 356 0.25", "release");
 
             WaitUntil(() => _auto.IsProgressing);
             float y = ImageY();
@@ -255,6 +253,15 @@ namespace ZENTAREN.Tests
             }
 
             Assert.True(condition());
+        }
+
+        // Two click boosts pull the image out; the next one is the demo's image at the given width.
+        private void PullOutToAReservedWidth(float width)
+        {
+            _pull.SetNextPullForDebug(1, width);
+            Run("click ClickBoostArea", "wait 0.2", "click ClickBoostArea");
+            WaitUntil(() => _pull.IsFalling);
+            WaitUntil(() => !_pull.IsFalling);
         }
 
         private void StartInB(params string[] savedLines)

@@ -41,6 +41,17 @@ namespace ZENTAREN.Tests
         }
 
         [Fact]
+        public void AToastStartsFromItsOwnPlaceAfterARoundTripThroughAMode()
+        {
+            Start("int\tZENTAREN.Save.BModeStock\t1");
+            Run("wait 2");
+            RunPull("wait 1.5", "click ModeButton", "wait 2", "key F5", "click ストック+ボタン", "key F5", "click ModeButton", "wait 2");
+
+            RunPull();
+            Assert.InRange(Find<RectTransform>("ExperienceToast").anchoredPosition.y, 110f, 120f);
+        }
+
+        [Fact]
         public void PullPastTheNextLevelShowsTheBannerAndTheNewLevelWhichANewStartKeeps()
         {
             Start(Stock, "int\tZENTAREN.Save.Level\t1", "float\tZENTAREN.Save.ExperienceInLevel\t97");

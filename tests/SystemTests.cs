@@ -54,6 +54,15 @@ namespace ZENTAREN.Tests
         }
 
         [Fact]
+        public void ADebugPanelControllerWithNoPanelOfItsOwnDoesNotSwitchItselfOff()
+        {
+            Start();
+            GameObject panel = new GameObject("DebugPanelWithController");
+            panel.AddComponent<DebugPanelController>();
+            Assert.True(panel.activeSelf);
+        }
+
+        [Fact]
         public void SettingsButtonOpensPanelWhoseSlidersSetVolumesSizeButtonsSetTheWindowAndQuitQuits()
         {
             Start();

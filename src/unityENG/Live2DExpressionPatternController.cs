@@ -1005,7 +1005,7 @@ namespace ZENTAREN
 
         public void OnLateUpdate()
         {
-            if (!enabled || _controller == null)
+            if (!enabled || _controller == null || !_controller.isActiveAndEnabled)
             {
                 return;
             }

@@ -170,6 +170,7 @@ namespace ZENTAREN
         private bool _newPullsAllowed = true;
         private bool _speedDisplayVisible = true;
         private bool _hasSelectedInitialSprite;
+        private bool _spriteSelectedInAwake;
         private float _currentPullOffsetY;
         private float _dragStartPullOffsetY;
         private float _dragMaxDownDeltaY;
@@ -341,6 +342,7 @@ namespace ZENTAREN
             ResolveMotionTrail();
             _pullActivityTargetValue = pullActivityRestValue;
             SelectRandomSprite();
+            _spriteSelectedInAwake = true;
         }
 
         private void OnEnable()
@@ -357,7 +359,12 @@ namespace ZENTAREN
             ResolveExpressionController();
             ResolveBreathController();
             ResolveMotionTrail();
-            SelectRandomSprite();
+            if (!_spriteSelectedInAwake)
+            {
+                SelectRandomSprite();
+            }
+
+            _spriteSelectedInAwake = false;
         }
 
         private void LateUpdate()

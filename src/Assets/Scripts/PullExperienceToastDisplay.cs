@@ -74,8 +74,12 @@ namespace ZENTAREN
                 return;
             }
 
-            state.rectTransform = text.rectTransform;
-            state.basePosition = state.rectTransform.anchoredPosition;
+            if (state.rectTransform == null)
+            {
+                state.rectTransform = text.rectTransform;
+                state.basePosition = state.rectTransform.anchoredPosition;
+            }
+
             SetAlpha(text, 0f);
         }
 

@@ -103,13 +103,21 @@ namespace ZENTAREN
             containerRect.anchoredPosition = new Vector2(0f, 320f);
             containerRect.sizeDelta = new Vector2(900f, 420f);
 
-            levelUpText = FindOrCreateText(
-                containerRect,
-                "LevelUpText",
-                levelUpFormat,
-                96f,
-                new Vector2(0f, 100f),
-                new Vector2(860f, 140f));
+            if (levelUpText == null)
+            {
+                levelUpText = FindOrCreateText(
+                    containerRect,
+                    "LevelUpText",
+                    levelUpFormat,
+                    96f,
+                    new Vector2(0f, 100f),
+                    new Vector2(860f, 140f));
+            }
+
+            if (effectTexts != null && effectTexts.Length > 0)
+            {
+                return;
+            }
 
             effectTexts = new TMP_Text[4];
 

@@ -56,7 +56,7 @@ namespace ZENTAREN
             RefreshWindowSizeButtonLabels();
             RefreshWindowSizeButtons();
 
-            if (hideOnStart && settingsPanel != null)
+            if (hideOnStart && Application.isPlaying && settingsPanel != null)
             {
                 settingsPanel.SetActive(false);
             }

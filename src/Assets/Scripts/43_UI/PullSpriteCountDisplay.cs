@@ -51,6 +51,12 @@ namespace ZENTAREN
         private void Update()
         {
             ResolveReferences();
+            if (!_loadedCounts)
+            {
+                LoadCounts();
+                RefreshText();
+            }
+
             SubscribeController();
         }
 
@@ -127,7 +133,7 @@ namespace ZENTAREN
             if (_loadedCounts)
                 return;
 
-            _loadedCounts = true;
+            _loadedCounts = controller != null;
             _counts.Clear();
             _appearanceOrder.Clear();
             _totalCount = Mathf.Max(0, PlayerPrefs.GetInt(TotalCountSaveKey, 0));

@@ -46,6 +46,15 @@ namespace ZENTAREN
             StopAndClear();
         }
 
+        private void OnDestroy()
+        {
+            for (int i = 0; i < _trailSprites.Count; i++)
+            {
+                if (_trailSprites[i].Renderer != null)
+                    Destroy(_trailSprites[i].Renderer.gameObject);
+            }
+        }
+
         private void LateUpdate()
         {
             UpdateEmission();

@@ -287,7 +287,7 @@ namespace ZENTAREN
             _flashTimer += Time.deltaTime;
             float duration = Mathf.Max(0.01f, flashSeconds);
             float t = Mathf.Clamp01(_flashTimer / duration);
-            float pulse = Mathf.Sin(t * flashCount * Mathf.PI);
+            float pulse = Mathf.Abs(Mathf.Sin(t * flashCount * Mathf.PI));
             Color color = _flashBaseColor;
             color.a = flashAlpha * Mathf.Max(0f, pulse);
             flashRenderer.color = color;

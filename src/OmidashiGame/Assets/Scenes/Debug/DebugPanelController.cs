@@ -48,7 +48,7 @@ namespace ZENTAREN
             ResolveReferences();
             SubscribeButtons();
             UpdateDisplay();
-            if (hideOnStart && debugPanel != null)
+            if (hideOnStart && Application.isPlaying && debugPanel != null && debugPanel != gameObject)
             {
                 debugPanel.SetActive(false);
             }
