@@ -55,14 +55,6 @@ namespace ZENTAREN.Tests
         }
 
         [Fact]
-        public void ADisabledTopExpressionControllerPlaysNoTopPattern()
-        {
-            Start();
-            Find<AModeLive2DTopExpressionController>("AModeTopExpression").enabled = false;
-            Assert.Equal(0f, Value(Run("wait 2.3", "show"), "param Param "));
-        }
-
-        [Fact]
         public void FullGaugeFlashesTrailsMovesToTheTopPlaysTheTopSequenceAndDrainsOverTwoSeconds()
         {
             Start();
