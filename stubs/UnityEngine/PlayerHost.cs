@@ -65,6 +65,8 @@ namespace UnityEngine
             Screen.fullScreenMode = FullScreenMode.Windowed;
             QuitRequested = false;
             SetMouse(Vector2.zero, false);
+            Mouse.current.leftButton.PressedFrame = -1;
+            Keyboard.current.f5Key.PressedFrame = -1;
             PlayerPrefs.Load(prefsPath);
             Random.Seed(seed);
             SceneName = sceneName;
