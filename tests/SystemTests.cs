@@ -54,7 +54,7 @@ namespace ZENTAREN.Tests
         }
 
         [Fact]
-        public void ADebugPanelControllerWithNoPanelOfItsOwnDoesNotSwitchItselfOff()
+        public void ADebugPanelControllerThatIsItsOwnPanelDoesNotSwitchItselfOff()
         {
             Start();
             GameObject panel = new GameObject("DebugPanelWithController");
