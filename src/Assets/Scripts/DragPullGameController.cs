@@ -1051,8 +1051,8 @@ namespace ZENTAREN
                 return false;
             }
 
-            float pulledSpriteBottom = pulledSpriteTransform.position.y + sprite.bounds.max.y * pulledSpriteTransform.lossyScale.y;
-            return pulledSpriteBottom <= alphaWidthWorldLineY + pullCompletionTolerance;
+            float pulledSpriteTop = pulledSpriteTransform.position.y + sprite.bounds.max.y * pulledSpriteTransform.lossyScale.y;
+            return pulledSpriteTop <= alphaWidthWorldLineY + pullCompletionTolerance;
         }
 
         private void BeginFalling()
@@ -1120,8 +1120,8 @@ namespace ZENTAREN
             }
 
             float spriteHeight = sprite.bounds.max.y - sprite.bounds.min.y;
-            float startBottomWorldY = initialBottomWorldY + spriteHeight * pulledSpriteTransform.lossyScale.y;
-            float hiddenHeightAtAlphaLine = Mathf.Max(0f, startBottomWorldY - alphaWidthWorldLineY);
+            float startTopWorldY = initialBottomWorldY + spriteHeight * pulledSpriteTransform.lossyScale.y;
+            float hiddenHeightAtAlphaLine = Mathf.Max(0f, startTopWorldY - alphaWidthWorldLineY);
             return Mathf.Max(maxPullDistance, hiddenHeightAtAlphaLine + pullDistancePadding);
         }
 
@@ -1257,8 +1257,8 @@ namespace ZENTAREN
             float returnSpeed = _isFalling || _pullCompleted
                 ? pullActivityFastReturnSpeed
                 : pullActivityReturnSpeed;
-            bool snapToCompletion = Mathf.Approximately(_pullActivityTargetValue, pullActivityActiveValue);
-            if (snapToCompletion)
+            bool snapToActiveValue = Mathf.Approximately(_pullActivityTargetValue, pullActivityActiveValue);
+            if (snapToActiveValue)
             {
                 returnSpeed = float.PositiveInfinity;
             }

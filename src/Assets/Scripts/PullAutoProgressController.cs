@@ -522,17 +522,17 @@ namespace ZENTAREN
 
         private bool RollHoverResume()
         {
-            float normalizedRejectPower = Mathf.Clamp01(longRestResumeRate / Mathf.Max(1f, hoverResumeGuaranteedRate));
-            if (normalizedRejectPower >= 1f)
+            float normalizedResumeRate = Mathf.Clamp01(longRestResumeRate / Mathf.Max(1f, hoverResumeGuaranteedRate));
+            if (normalizedResumeRate >= 1f)
             {
                 return true;
             }
 
-            float rejectedPower = hoverResumeProbabilityCurve != null && hoverResumeProbabilityCurve.length > 0
-                ? Mathf.Clamp01(hoverResumeProbabilityCurve.Evaluate(normalizedRejectPower))
-                : normalizedRejectPower;
+            float resumeProbability = hoverResumeProbabilityCurve != null && hoverResumeProbabilityCurve.length > 0
+                ? Mathf.Clamp01(hoverResumeProbabilityCurve.Evaluate(normalizedResumeRate))
+                : normalizedResumeRate;
 
-            return Random.value < rejectedPower;
+            return Random.value < resumeProbability;
         }
     }
 }

@@ -456,10 +456,10 @@ namespace ZENTAREN
 
         private static bool LooksLikeDataDeleteButton(string objectName, string labelText)
         {
-            return IsDeleteName(objectName) || IsDeleteName(labelText);
+            return IsDataDeleteName(objectName) || IsDataDeleteName(labelText);
         }
 
-        private static bool IsDeleteName(string value)
+        private static bool IsDataDeleteName(string value)
         {
             if (string.IsNullOrEmpty(value))
                 return false;

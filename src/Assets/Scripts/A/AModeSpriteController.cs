@@ -648,10 +648,10 @@ namespace ZENTAREN
                 return;
             }
 
-            Vector3 workDelta = currentWorldPosition - _dragStartWorldPosition;
+            Vector3 worldDelta = currentWorldPosition - _dragStartWorldPosition;
             Vector3 nextPosition = _dragStartPosition + (dragVerticalOnly
-                ? new Vector3(0f, workDelta.y, 0f)
-                : workDelta);
+                ? new Vector3(0f, worldDelta.y, 0f)
+                : worldDelta);
             nextPosition.y = Mathf.Clamp(
                 nextPosition.y,
                 Mathf.Min(minDragY, maxDragY),

@@ -103,9 +103,9 @@ namespace ZENTAREN
                     continue;
                 }
 
-                float blendedParameterValue = pullProgressActive ? rule.activeTargetValue : rule.idleTargetValue;
-                blendedParameterValue = Mathf.Clamp(blendedParameterValue, parameter.MinimumValue, parameter.MaximumValue);
-                float overrideValue = Mathf.Lerp(parameter.Value, blendedParameterValue, _weights[i]);
+                float targetValue = pullProgressActive ? rule.activeTargetValue : rule.idleTargetValue;
+                targetValue = Mathf.Clamp(targetValue, parameter.MinimumValue, parameter.MaximumValue);
+                float overrideValue = Mathf.Lerp(parameter.Value, targetValue, _weights[i]);
                 parameter.OverrideValue(overrideValue);
             }
         }
