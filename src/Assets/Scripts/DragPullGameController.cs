@@ -226,9 +226,7 @@ namespace ZENTAREN
         {
             get
             {
-                float min;
-                float max;
-                GetImageWorldWidthRange(CurrentPullSprite, out min, out max);
+                GetImageWorldWidthRange(CurrentPullSprite, out float min, out float max);
                 return Mathf.Approximately(min, max) ? 0f : Mathf.InverseLerp(min, max, CurrentImageWorldWidth);
             }
         }
@@ -438,7 +436,7 @@ namespace ZENTAREN
             }
 
             Sprite sprite = pulledSpriteRenderer != null ? pulledSpriteRenderer.sprite : null;
-            float maxOffset = GetPullDistanceLimit(pulledSpriteRenderer != null ? pulledSpriteRenderer.sprite : null);
+            float maxOffset = GetPullDistanceLimit(sprite);
             float previousOffset = _currentPullOffsetY;
             float additionalDownDistance = Mathf.Max(0f, _lastDragDownDeltaY - deltaY);
             if (additionalDownDistance > 0f)
@@ -1219,7 +1217,6 @@ namespace ZENTAREN
                 if (_parameterDriver == null)
                 {
                     _parameterDriver = live2DModel.gameObject.AddComponent<Live2DParameterRuntimeDriver>();
-                    forceRefresh = true;
                 }
 
                 forceRefresh = true;
@@ -1622,8 +1619,7 @@ namespace ZENTAREN
         {
             if (speedDisplayRoot != null)
             {
-                bool rootActive = speedDisplayRoot.gameObject.activeSelf;
-                if (rootActive != _speedDisplayVisible)
+                if (speedDisplayRoot.gameObject.activeSelf != _speedDisplayVisible)
                 {
                     speedDisplayRoot.gameObject.SetActive(_speedDisplayVisible);
                 }
@@ -1633,8 +1629,7 @@ namespace ZENTAREN
 
             if (speedBonusSlider != null)
             {
-                bool sliderActive = speedBonusSlider.gameObject.activeSelf;
-                if (sliderActive != _speedDisplayVisible)
+                if (speedBonusSlider.gameObject.activeSelf != _speedDisplayVisible)
                 {
                     speedBonusSlider.gameObject.SetActive(_speedDisplayVisible);
                 }
@@ -1642,8 +1637,7 @@ namespace ZENTAREN
 
             if (speedStateText != null)
             {
-                bool textActive = speedStateText.gameObject.activeSelf;
-                if (textActive != _speedDisplayVisible)
+                if (speedStateText.gameObject.activeSelf != _speedDisplayVisible)
                 {
                     speedStateText.gameObject.SetActive(_speedDisplayVisible);
                 }

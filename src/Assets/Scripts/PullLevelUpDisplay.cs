@@ -20,16 +20,6 @@ namespace ZENTAREN
             public bool active;
         }
 
-        private struct LevelUpState
-        {
-            public RectTransform rectTransform;
-            public Vector2 basePosition;
-            public Vector2 startPosition;
-            public Vector2 endPosition;
-            public float timer;
-            public bool active;
-        }
-
         [SerializeField] private TMP_Text levelUpText;
         [SerializeField] private TMP_Text[] effectTexts;
         [SerializeField] private string levelUpFormat = "レベルアップ!";
@@ -44,7 +34,7 @@ namespace ZENTAREN
 
         [SerializeField] private bool createMissingUiInPlayMode = true;
 
-        private LevelUpState _levelUpState;
+        private EffectState _levelUpState;
         private EffectState[] _effectStates;
 
         private void Awake()

@@ -418,8 +418,7 @@ namespace ZENTAREN
                 return null;
 
             SpriteRenderer source = player.TargetRenderer != null ? player.TargetRenderer : player.GetComponent<SpriteRenderer>();
-            int index = addToPool ? _players.Count : 0;
-            string postfix = addToPool ? $"Instance{index:00}" : $"OneShot{Time.frameCount}";
+            string postfix = addToPool ? $"Instance{_players.Count:00}" : $"OneShot{Time.frameCount}";
 
             GameObject instanceObject = new GameObject($"{player.name}_{postfix}");
             instanceObject.transform.SetParent(player.transform.parent, false);

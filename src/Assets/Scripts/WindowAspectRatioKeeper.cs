@@ -126,11 +126,10 @@ namespace ZENTAREN
             }
 
             var targetWidth = Mathf.Max(minimumWidth, initialWindowWidth);
-            var targetHeight = Mathf.Max(minimumHeight, initialWindowHeight);
             var targetAspect = aspectWidth / (float)aspectHeight;
 
             // Keep the requested setup width, but snap height to the exact 9:16 ratio.
-            targetHeight = Mathf.RoundToInt(targetWidth / targetAspect);
+            var targetHeight = Mathf.RoundToInt(targetWidth / targetAspect);
 
             var maxSafeHeight = Mathf.Max(minimumHeight, Screen.currentResolution.height - 80);
             if (targetHeight > maxSafeHeight)

@@ -289,7 +289,7 @@ namespace ZENTAREN
             float t = Mathf.Clamp01(_flashTimer / duration);
             float pulse = Mathf.Abs(Mathf.Sin(t * flashCount * Mathf.PI));
             Color color = _flashBaseColor;
-            color.a = flashAlpha * Mathf.Max(0f, pulse);
+            color.a = flashAlpha * pulse;
             flashRenderer.color = color;
 
             if (t < 1f)

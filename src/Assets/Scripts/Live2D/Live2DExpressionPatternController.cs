@@ -562,8 +562,7 @@ namespace ZENTAREN
         private void OverrideHoverMotionValue(CubismParameter parameter, float fallbackBaseValue, float offset)
         {
             float baseValue = CurrentPatternContainsParameter(parameter) ? parameter.Value : fallbackBaseValue;
-            float value = Mathf.Clamp(baseValue + offset, parameter.MinimumValue, parameter.MaximumValue);
-            parameter.OverrideValue(value);
+            parameter.OverrideValue(Mathf.Clamp(baseValue + offset, parameter.MinimumValue, parameter.MaximumValue));
         }
 
         private bool CurrentPatternContainsParameter(CubismParameter parameter)
@@ -681,8 +680,7 @@ namespace ZENTAREN
 
         private void ActivateBestHeldExpression()
         {
-            int state;
-            ExpressionPattern pattern = GetBestActiveHeldPattern(out state);
+            ExpressionPattern pattern = GetBestActiveHeldPattern(out int state);
 
             if (pattern != null)
             {
