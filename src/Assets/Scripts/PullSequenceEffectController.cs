@@ -5,7 +5,6 @@ namespace ZENTAREN
 {
     /// <summary>
     /// 引っ張り状態に応じてSpriteSequencePlayerへ動きを渡すだけのコントローラーです。
-    /// 登場/待機演出本体、画像差し替え、忍耐値/ゲージ/時間処理は一切触れません。
     /// </summary>
     public sealed class PullSequenceEffectController : MonoBehaviour
     {
@@ -135,7 +134,7 @@ namespace ZENTAREN
         {
             PlayPattern(finishPattern);
 
-            // SE・ボイスの再生要求だけを行います。最終結果計算や忍耐値処理には触れません。
+            // SE・ボイスの再生要求だけを行います。
             GameAudioController.Instance?.PlayPullFinishSe();
             GameAudioController.Instance?.PlayPullFinishVoice();
         }
